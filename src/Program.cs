@@ -245,6 +245,10 @@ namespace License
                                 {
                                     distributor = dist.ToString();
                                 }
+                                else
+                                {
+                                    dist = -1;
+                                }
                             }
                             else
                             {
