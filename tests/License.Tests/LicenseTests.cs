@@ -74,7 +74,8 @@ namespace License.Tests
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
                 var output = process.StandardOutput.ReadToEndAsync();
-                if (!process.WaitForExit(20000))
+                // Mono's shutdown now and then waits for a parked thread pool worker, up to a minute.
+                if (!process.WaitForExit(90000))
                 {
                     process.Kill();
                     Assert.Fail("License.exe did not end; it printed: " + output.Result);
