@@ -40,7 +40,7 @@ namespace License.Tests
         }
     }
 
-    public class LicenseTests : IClassFixture<ServerFixture>
+    public class LicenseTests : IClassFixture<ServerFixture>, IDisposable
     {
         readonly string host;
         readonly string workDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -49,6 +49,11 @@ namespace License.Tests
         {
             host = fixture.Host;
             Directory.CreateDirectory(workDir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(workDir, true);
         }
 
         internal static string InBin(string name)
