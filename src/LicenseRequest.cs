@@ -94,7 +94,7 @@ namespace License
             try
             {
                 maxSize = LicenseRequest.GetSystemFirmwareTable(
-                                1381190978u, //ACPI RSPD
+                                1381190978u, //'RSMB': raw SMBIOS data
                                 0u,
                                 IntPtr.Zero,
                                 0u
@@ -103,7 +103,7 @@ namespace License
                 {
                     var buffer = Marshal.AllocHGlobal((int)maxSize);
                     LicenseRequest.GetSystemFirmwareTable(
-                               1381190978u, //ACPI RSPD
+                               1381190978u, //'RSMB': raw SMBIOS data
                                0u,
                                buffer,
                                maxSize
